@@ -282,18 +282,17 @@ namespace USBHelper.DeviceDetector
                 for (int i = 0; Native.SetupDiEnumDeviceInterfaces(hwDevInfo, IntPtr.Zero, ref guid, (uint)i, ref deviceInfo); i++)
                 {
                     if (!Native.SetupDiGetDeviceInterfaceDetail(hwDevInfo, ref deviceInfo, IntPtr.Zero, 0, ref size, IntPtr.Zero) &&
-                        Native.SetupDiGetDeviceInterfaceDetail(hwDevInfo, ref deviceInfo, ref infoData, size, ref size, IntPtr.Zero))
+                        Native.SetupDiGetDeviceInterfaceDetail(hwDevInfo, ref deviceInfo, ref infoData, size, ref size, ref spDevInfoData))
                     {
                         string strDevicePath = infoData.DevicePath.ToLower();
                         if (strDevicePath.IndexOf(strTargetDevMatchID) >= 0)
                         {
-                            // spDevInfoData is never passed to a SetupDi call here, so DevInst
-                            // keeps its initial value.
+                            // DevInst was filled by the detail call above.
                             int parentDevInfo = spDevInfoData.DevInst;
                             int childDevInfo = 0;
                             int ret = Native.CM_Get_Child(out childDevInfo, parentDevInfo, 0);
-                            // Walks child then siblings until the config-manager call returns
-                            // non-zero.
+                            // Walks child then the child's siblings until the config-manager call
+                            // returns non-zero.
                             while (ret == 0)
                             {
                                 int bufferLen = 0;
@@ -305,7 +304,7 @@ namespace USBHelper.DeviceDetector
                                 // above.
                                 str = str.Substring(0, bufferLen);
                                 devices.Add(str);
-                                ret = Native.CM_Get_Sibling(out childDevInfo, parentDevInfo, 0);
+                                ret = Native.CM_Get_Sibling(out childDevInfo, childDevInfo, 0);
                             }
                         }
                     }

@@ -131,9 +131,8 @@ namespace USBHelper.DeviceDetector
                 unitMask = unitMask >> 1;
             }
 
-            // If no bit within A..Z is set, returns "0:", which is not empty and is still raised
-            // by WndProc.
-            if (i > 'Z') i = '0';
+            // If no bit within A..Z is set, returns empty, which WndProc does not raise.
+            if (i > 'Z') return string.Empty;
 
             return i + System.IO.Path.VolumeSeparatorChar.ToString();
         }

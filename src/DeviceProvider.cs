@@ -17,7 +17,7 @@ namespace USBHelper.DeviceDetector
 
         #region Privates Declarations
         /// <summary>
-        /// Cluster counts come back as 32-bit ints, so the byte sizes below are products of ints.
+        /// Cluster counts come back as 32-bit ints; the byte sizes below are widened to long.
         /// </summary>
         [DllImport("Kernel32.dll", CharSet = CharSet.Auto, EntryPoint = "GetDiskFreeSpace")]
         private static extern bool GetDiskFreeSpace(
@@ -115,10 +115,10 @@ namespace USBHelper.DeviceDetector
                 GetDiskFreeSpace(diskName, ref sectorsPerCluster, ref bytesPerSector,
                     ref numberOfFreeClusters, ref totalNumberOfClusters))
             {
-                // Product of three ints, e.g. 8 sectors * 512 bytes * 1,000,000 clusters =
-                // 4,096,000,000, which overflows int arithmetic before any widening.
-                info.TotalSize = sectorsPerCluster * bytesPerSector * totalNumberOfClusters;
-                info.FreeSize = sectorsPerCluster * bytesPerSector * numberOfFreeClusters;
+                // Multiplied as long, e.g. 8 sectors * 512 bytes * 1,000,000 clusters =
+                // 4,096,000,000, which would overflow int arithmetic.
+                info.TotalSize = (long)sectorsPerCluster * bytesPerSector * totalNumberOfClusters;
+                info.FreeSize = (long)sectorsPerCluster * bytesPerSector * numberOfFreeClusters;
             }
 
             return info;
