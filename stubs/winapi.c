@@ -119,6 +119,12 @@ static int same(const char *a, const char *b)
     return la == lb && strncasecmp(a, b, la) == 0;
 }
 
+/* The line has a drive here, and it is `name`. */
+static int at_root(int line, const char *name)
+{
+    return strcmp(table[line].f[ROOT], "-") && same(name, table[line].f[ROOT]);
+}
+
 /* The line that a drive root, a letter root (E:\ or E/\) or a volume interface path names. */
 static int find_volume(const char *mount, int n)
 {
@@ -128,7 +134,7 @@ static int find_volume(const char *mount, int n)
     if (!len || (mount[len - 1] != '\\' && mount[len - 1] != '/')) return -1;
     for (i = 0; i < n; i++) {
         device *d = &table[i];
-        if (strcmp(d->f[ROOT], "-") && same(mount, d->f[ROOT])) return i;
+        if (at_root(i, mount)) return i;
         sprintf(name, "%s:\\", d->f[LETTER]);
         if (same(mount, name)) return i;
         sprintf(name, "%s/\\", d->f[LETTER]);
@@ -145,7 +151,7 @@ uint32_t GetDriveType(const char *root)
 {
     int n = load(), i;
     for (i = 0; i < n; i++)
-        if (is_usb(i) && strcmp(table[i].f[ROOT], "-") && same(root, table[i].f[ROOT])) return 2; /* DRIVE_REMOVABLE */
+        if (is_usb(i) && at_root(i, root)) return 2; /* DRIVE_REMOVABLE */
     return 3; /* DRIVE_FIXED */
 }
 
