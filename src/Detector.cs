@@ -164,9 +164,9 @@ namespace USBHelper.DeviceDetector
                     bool isMatchVendor = false;
                     if (!string.IsNullOrEmpty(name))
                     {
-                        // A substring match on the path, so a vendor prefix also matches longer
-                        // vendor names.
-                        isMatchVendor = devicePath.IndexOf(name) >= 0;
+                        // A substring match on the upper-cased path, so a vendor prefix also
+                        // matches longer vendor names.
+                        isMatchVendor = devicePath.ToUpper().IndexOf(name) >= 0;
                     }
                     else
                     {
