@@ -274,7 +274,7 @@ namespace USBHelper.DeviceDetector
                 //GUID_DEVINTERFACE_USB_DEVICE
                 Guid guid = new Guid("A5DCBF10-6530-11D2-901F-00C04FB951ED");
                 IntPtr hwDevInfo = Native.SetupDiGetClassDevs(ref guid,
-                    (uint)0,
+                    0,
                     IntPtr.Zero,
                     Native.DIGCF_DEVICEINTERFACE | Native.DIGCF_PRESENT);
                 if (hwDevInfo == IntPtr.Zero) return devices;
